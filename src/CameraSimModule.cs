@@ -8,7 +8,6 @@ using System.Text.Json;
 using Celeste;
 using Microsoft.Xna.Framework;
 using Monocle;
-using MonoMod.Utils;
 
 namespace Celeste.Mod.CameraSim;
 
