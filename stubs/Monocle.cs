@@ -86,7 +86,6 @@ public class Camera {
 
 [AttributeUsage(AttributeTargets.Method)]
 public sealed class CommandAttribute : Attribute {
-    public CommandAttribute(string name, string help) => (Name, Help) = (name, help);
+    public CommandAttribute(string name, string help) => Name = name;
     public string Name { get; }
-    public string Help { get; }
 }
