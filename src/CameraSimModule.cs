@@ -153,7 +153,8 @@ public sealed class CameraSimRecorder : IDisposable {
             FailRecording(exception);
         }
     }
-public void OnLevelLoad(Level level, Player.IntroTypes playerIntro, bool isFromLoader) {
+
+    public void OnLevelLoad(Level level, Player.IntroTypes playerIntro, bool isFromLoader) {
         try {
             if (!settings.Enabled || level.Session == null) {
                 return;
