@@ -112,7 +112,7 @@ public sealed class CameraSimRecorder : IDisposable {
 
     private void SetRecordingTitle(bool recording) {
         try {
-            var window = (Engine.Instance == null ? null : Engine.Instance.Window);
+            var window = Engine.Instance?.Window;
             if (window == null) {
                 return;
             }
